@@ -1,0 +1,7 @@
+namespace Util.Sql
+{
+    public interface ISqlScriptSource
+    {
+        SqlScriptLine GetNextScriptLine();
+    }
+}
