@@ -67,12 +67,8 @@ namespace DevExpress.XtraRichEdit.API.Native
             for (int i = paragraphStart; i < body.Length;)
             {
                 string word;
-                int parameter, next = Next(body, i, out word, out parameter);
-                if (word == null && body[i] == '{')
-                    depth++;
-                else if (word == null && body[i] == '}')
-                    depth--;
-                else if (depth == 0 && word == "par")
+                int parameter, next = Next(body, i, ref depth, out word, out parameter);
+                if (depth == 0 && word == "par")
                 {
                     paragraphs.Add(new Paragraph { Rtf = body.Substring(paragraphStart, i - paragraphStart) });
                     paragraphStart = next;
@@ -90,10 +86,11 @@ namespace DevExpress.XtraRichEdit.API.Native
             string rtf = range.Paragraph.Rtf;
             StringBuilder text = new StringBuilder();
             bool skipFallback = false;
+            int depth = 0;
             for (int i = 0; i < rtf.Length;)
             {
                 string word;
-                int parameter, next = Next(rtf, i, out word, out parameter);
+                int parameter, next = Next(rtf, i, ref depth, out word, out parameter);
                 char? c = null;
                 if (word == null && rtf[i] == '{' && string.CompareOrdinal(rtf, next, "\\*", 0, 2) == 0)
                     next = GroupEnd(rtf, i);
@@ -129,19 +126,15 @@ namespace DevExpress.XtraRichEdit.API.Native
             for (int i = 0; i < body.Length;)
             {
                 string word, first;
-                int parameter, next = Next(body, i, out word, out parameter);
-                if (depth == 0 && word == null && body[i] == '{')
+                int parameter, top = depth, next = Next(body, i, ref depth, out word, out parameter);
+                if (top == 0 && depth == 1)
                 {
-                    Next(body, next, out first, out parameter);
+                    Next(body, next, ref top, out first, out parameter);
                     if (Array.IndexOf(headerGroups, first) < 0)
                         return i;
                 }
-                else if (depth == 0 && (word == "pard" || word == "sectd" || word == "par" || (word == null && body[i] != '}' && !char.IsWhiteSpace(body[i]))))
+                else if (top == 0 && (word == "pard" || word == "sectd" || word == "par" || (word == null && depth == 0 && !char.IsWhiteSpace(body[i]))))
                     return i;
-                if (word == null && body[i] == '{')
-                    depth++;
-                else if (word == null && body[i] == '}')
-                    depth--;
                 i = next;
             }
             return body.Length;
@@ -153,23 +146,20 @@ namespace DevExpress.XtraRichEdit.API.Native
             do
             {
                 string word;
-                int parameter, next = Next(rtf, i, out word, out parameter);
-                if (word == null && rtf[i] == '{')
-                    depth++;
-                else if (word == null && rtf[i] == '}')
-                    depth--;
-                i = next;
+                int parameter;
+                i = Next(rtf, i, ref depth, out word, out parameter);
             }
             while (depth > 0 && i < rtf.Length);
             return i;
         }
 
-        // Reads one token at i: a brace or text character (word null), a control word with its parameter
-        // and delimiting space, or a control symbol (\'hh with its hex value); returns where it ends.
-        private static int Next(string rtf, int i, out string word, out int parameter)
+        // Reads one token at i: a brace (counted in depth) or text character (word null), a control word with its
+        // parameter and delimiting space, or a control symbol (\'hh with its hex value); returns where it ends.
+        private static int Next(string rtf, int i, ref int depth, out string word, out int parameter)
         {
             word = null;
             parameter = 0;
+            depth += rtf[i] == '{' ? 1 : rtf[i] == '}' ? -1 : 0;
             if (rtf[i] != '\\' || i + 1 == rtf.Length)
                 return i + 1;
             int j = i + 1;

@@ -147,7 +147,7 @@ namespace BRIDARIX.Tests
                     connection.ChangeDatabase(database);
                 }
                 SqlCommand command = new SqlCommand(sql, connection);
-                for (int field = 1; field <= 6; field++)
+                for (int field = 1; eventId > 0 && field <= 6; field++)
                 {
                     command.Parameters.AddWithValue("@" + field, Rtf("Text " + field + " of event " + eventId + "."));
                 }
