@@ -156,9 +156,7 @@ class Session(TcpClient client, string folder)
             return;
         }
         EnvChange(1, database, "master");
-        writer.Write((byte)0xE3);
-        writer.Write((ushort)(3 + collation.Length));
-        writer.Write([7, (byte)collation.Length, .. collation, 0]);
+        EnvChange(7, collation, []);
         const string program = "Microsoft SQL Server";
         writer.Write((byte)0xAD);
         writer.Write((ushort)(10 + program.Length * 2));
@@ -405,9 +403,10 @@ class Session(TcpClient client, string folder)
             return;
         }
         byte[] descriptor = BitConverter.GetBytes(request == 5 ? ++transaction : transaction);
-        writer.Write((byte)0xE3);
-        writer.Write((ushort)11);
-        writer.Write(request == 5 ? [8, 8, .. descriptor, 0] : [(byte)(request + 2), 0, 8, .. descriptor]);
+        if (request == 5)
+            EnvChange(8, descriptor, []);
+        else
+            EnvChange((byte)(request + 2), [], descriptor);
         Done(0, 0);
     }
 
@@ -418,6 +417,13 @@ class Session(TcpClient client, string folder)
         writer.Write(type);
         BVarChar(value);
         BVarChar(old);
+    }
+
+    void EnvChange(byte type, byte[] value, byte[] old)
+    {
+        writer.Write((byte)0xE3);
+        writer.Write((ushort)(3 + value.Length + old.Length));
+        writer.Write([type, (byte)value.Length, .. value, (byte)old.Length, .. old]);
     }
 
     void Error(int number, byte severity, string message)
