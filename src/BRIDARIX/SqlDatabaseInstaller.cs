@@ -46,7 +46,7 @@ namespace BRIDARIX
         {
             get
             {
-                return string.Format("Pooling=False;Data Source=(local)\\{0};Initial Catalog=master;User ID=sa;Password=YOUR_PASSWORD", InstanceName);
+                return string.Format("Pooling=False;Data Source=(local)\\{0};Initial Catalog=master;User ID=sa;Password={1}", InstanceName, System.Configuration.ConfigurationManager.AppSettings["SaPassword"]);
             }
         }
 
@@ -68,7 +68,7 @@ namespace BRIDARIX
         {
             get
             {
-                return string.Format("Pooling=False;Data Source=(local)\\{0};Initial Catalog=Secretary;User ID=sa;Password=YOUR_PASSWORD", InstanceName);
+                return string.Format("Pooling=False;Data Source=(local)\\{0};Initial Catalog=Secretary;User ID=sa;Password={1}", InstanceName, System.Configuration.ConfigurationManager.AppSettings["SaPassword"]);
             }
         }    
 		#endregion

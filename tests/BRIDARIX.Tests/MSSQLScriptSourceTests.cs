@@ -27,5 +27,16 @@ namespace BRIDARIX.Tests
             }
             Assert.Null(source.GetNextScriptLine());
         }
+
+        [Fact]
+        public void KeepsLeadingBlockCommentsWithTheirStatements()
+        {
+            string script = "/* header\r\n   second line\r\n*/\r\nCREATE TABLE A (X int)\r\nGO\r\n/* note */ UPDATE A SET X = 1\r\nGO\r\n";
+            MSSQLScriptSource source = new MSSQLScriptSource(new MemoryStream(Encoding.UTF8.GetBytes(script)));
+
+            Assert.Equal("/* header\r\nsecond line\r\n*/\r\nCREATE TABLE A (X int)", source.GetNextScriptLine().ScriptLine);
+            Assert.Equal("/* note */ UPDATE A SET X = 1", source.GetNextScriptLine().ScriptLine);
+            Assert.Null(source.GetNextScriptLine());
+        }
     }
 }

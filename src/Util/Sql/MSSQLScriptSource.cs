@@ -59,7 +59,7 @@ namespace Util.Sql
                     }
                     return new SqlScriptLine(true, line2);
                 }
-                else if (line2.StartsWith("/*") || line2.StartsWith("--"))
+                else if ((line2.StartsWith("/*") && line2.IndexOf("*/", 2) == line2.Length - 2) || line2.StartsWith("--"))
                 {
                     string script = sb.ToString().Trim();
                     if (script != string.Empty)
