@@ -40,7 +40,7 @@ namespace Util.Sql
             {
                 line2 = line2.Trim();
                 string tmp = line2.ToUpper();
-                if (tmp == "GO")
+                if (tmp == goString)
                 {
                     string script = sb.ToString().Trim();
                     if (script != string.Empty)
@@ -49,7 +49,7 @@ namespace Util.Sql
                     }
                     sb.Length = 0;
                 }
-                else if (tmp.StartsWith("USE") && tmp.Length > "USE".Length && char.IsWhiteSpace(tmp, "USE".Length))
+                else if (tmp.StartsWith(useString) && tmp.Length > useString.Length && char.IsWhiteSpace(tmp, useString.Length))
                 {
                     string script = sb.ToString().Trim();
                     if (script != string.Empty)
