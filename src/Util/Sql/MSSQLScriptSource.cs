@@ -30,17 +30,17 @@ namespace Util.Sql
         {
             if (this.cachedUseLine != null)
             {
-                SqlScriptLine line = new SqlScriptLine(true, this.cachedUseLine);
+                SqlScriptLine useLine = new SqlScriptLine(true, this.cachedUseLine);
                 this.cachedUseLine = null;
-                return line;
+                return useLine;
             }
             StringBuilder sb = new StringBuilder(0x400);
-            string line2 = this.reader.ReadLine();
-            while (line2 != null)
+            string line = this.reader.ReadLine();
+            while (line != null)
             {
-                line2 = line2.Trim();
-                string tmp = line2.ToUpper();
-                if (tmp == goString)
+                line = line.Trim();
+                string upperLine = line.ToUpper();
+                if (upperLine == goString)
                 {
                     string script = sb.ToString().Trim();
                     if (script != string.Empty)
@@ -49,31 +49,31 @@ namespace Util.Sql
                     }
                     sb.Length = 0;
                 }
-                else if (tmp.StartsWith(useString) && tmp.Length > useString.Length && char.IsWhiteSpace(tmp, useString.Length))
+                else if (upperLine.StartsWith(useString) && upperLine.Length > useString.Length && char.IsWhiteSpace(upperLine, useString.Length))
                 {
                     string script = sb.ToString().Trim();
                     if (script != string.Empty)
                     {
-                        this.cachedUseLine = line2;
+                        this.cachedUseLine = line;
                         return new SqlScriptLine(false, script);
                     }
-                    return new SqlScriptLine(true, line2);
+                    return new SqlScriptLine(true, line);
                 }
-                else if ((line2.StartsWith("/*") && line2.IndexOf("*/", 2) == line2.Length - 2) || line2.StartsWith("--"))
+                else if ((line.StartsWith("/*") && line.IndexOf("*/", 2) == line.Length - 2) || line.StartsWith("--"))
                 {
                     string script = sb.ToString().Trim();
                     if (script != string.Empty)
                     {
-                        sb.Append(line2);
+                        sb.Append(line);
                         sb.Append("\r\n");
                     }
                 }
                 else
                 {
-                    sb.Append(line2);
+                    sb.Append(line);
                     sb.Append("\r\n");
                 }
-                line2 = this.reader.ReadLine();
+                line = this.reader.ReadLine();
             }
             string s = sb.ToString().Trim();
             if (s != string.Empty)
