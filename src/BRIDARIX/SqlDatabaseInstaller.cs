@@ -181,7 +181,7 @@ namespace BRIDARIX
                     if (isUse_Custom_ServerConnection==false)
                     {
                         command = new SqlCommand("SELECT name FROM master.dbo.sysdatabases WHERE name = @name", connection);
-                        command.Parameters.Add("@name", SqlDbType.NVarChar, 128).Value = (object)DatabaseName ?? string.Empty;
+                        command.Parameters.Add("@name", SqlDbType.NVarChar, 128).Value = DatabaseName ?? string.Empty;
                         object name = command.ExecuteScalar();
                         if (name == null)
                         {
@@ -375,7 +375,7 @@ namespace BRIDARIX
                     if (major == 2022 && revision == 12)
                     {
                         major = thisMajor;
-                        revision = 0;
+                        revision = thisRevision;
                     }
                     #endregion
 				}
